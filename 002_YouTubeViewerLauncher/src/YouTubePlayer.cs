@@ -55,8 +55,8 @@ namespace YouTubeViewerLauncher {
             profile.PreferredTrackingPreventionLevel = CoreWebView2TrackingPreventionLevel.None;
             // Both the YouTube origin and the local player page may autoplay with sound, so
             // playback starts without a click.
-            await profile.SetPermissionStateAsync(CoreWebView2PermissionKind.AutoplayAudio, "https://www.youtube.com", CoreWebView2PermissionState.Allow);
-            await profile.SetPermissionStateAsync(CoreWebView2PermissionKind.AutoplayAudio, $"http://localhost:{LocalListenPort}", CoreWebView2PermissionState.Allow);
+            await profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Autoplay, "https://www.youtube.com", CoreWebView2PermissionState.Allow);
+            await profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Autoplay, $"http://localhost:{LocalListenPort}", CoreWebView2PermissionState.Allow);
 
             webView.ContainsFullScreenElementChanged += (object send, object args) => {
                 if (webView.ContainsFullScreenElement) {
