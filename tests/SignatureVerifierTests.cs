@@ -110,7 +110,9 @@ namespace Tests
         [Fact]
         public void ExecCommandSetsTitleBar()
         {
-            using (new MircStandIn(directory, "mIRC")) {
+            // The block stays mapped between the commands, as while the client holds it.
+            using (new MircStandIn(directory, "mIRC"))
+            using (System.IO.MemoryMappedFiles.MemoryMappedFile.CreateOrOpen("mIRC", 32767)) {
                 Assert.True(MircSendMessageClient.ExecCommand("/titlebar a longer title"));
                 Assert.True(MircSendMessageClient.ExecCommand("/titlebar short"));
                 Assert.True(MircSendMessageClient.EvaluateExpression("$titlebar", out byte[] result, out int resultLength));

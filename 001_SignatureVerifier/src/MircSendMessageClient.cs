@@ -35,11 +35,12 @@ namespace SignatureVerifier
             using (var memoryMappedFile = MemoryMappedFile.CreateOrOpen(MemoryMappedFileName, MemoryMappedFileCapacity)) {
                 using (var memoryMappedViewStream = memoryMappedFile.CreateViewStream()) {
                     byte[] commandAsUtf8Bytes = Encoding.UTF8.GetBytes(command);
-                    // No terminating zero is written, so leftover bytes from an earlier longer
-                    // text may follow a shorter command.
+                    // A terminating zero ends the command, so no leftover bytes from an earlier
+                    // longer text follow it.
                     for (int i = 0; i < commandAsUtf8Bytes.Length; i++) {
                         memoryMappedViewStream.WriteByte(commandAsUtf8Bytes[i]);
                     }
+                    memoryMappedViewStream.WriteByte(0);
                     if (Natives.SendMessage(mircWindowHandle, WM_COMMAND, 0x1, CIndexParameterValue) == 0) {
                         return false;
                     }
