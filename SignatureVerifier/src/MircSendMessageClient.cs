@@ -10,8 +10,8 @@ namespace SignatureVerifier
     /// </summary>
     class MircSendMessageClient
     {
-        private static readonly uint WM_COMMAND = 1224;  // 0x4C8
-        private static readonly uint WM_EVALUATE = 1225;  // 0x04C9
+        private static readonly uint WM_MCOMMAND = 1224;  // 0x04C8
+        private static readonly uint WM_MEVALUATE = 1225;  // 0x04C9
         private static readonly int MemoryMappedFileCapacity = 32767;
         private static readonly string MemoryMappedFileName = "mIRC";
         private static readonly string MainWindowClassName = "mIRC";
@@ -41,7 +41,7 @@ namespace SignatureVerifier
                         memoryMappedViewStream.WriteByte(commandAsUtf8Bytes[i]);
                     }
                     memoryMappedViewStream.WriteByte(0);
-                    if (Natives.SendMessage(mircWindowHandle, WM_COMMAND, 0x1, CIndexParameterValue) == 0) {
+                    if (Natives.SendMessage(mircWindowHandle, WM_MCOMMAND, 0x1, CIndexParameterValue) == 0) {
                         return false;
                     }
                 }
@@ -71,7 +71,7 @@ namespace SignatureVerifier
                     for (int i = 0; i < expression.Length; i++) {
                         memoryMappedViewAccessor.Write(i, expression[i]);
                     }
-                    if (Natives.SendMessage(mircWindowHandle, WM_EVALUATE, 0, 0) == 0) {
+                    if (Natives.SendMessage(mircWindowHandle, WM_MEVALUATE, 0, 0) == 0) {
                         return false;
                     }
                     resultLength = 0;

@@ -19,7 +19,7 @@ namespace SignatureVerifier
         /// <summary>
         /// Verifies list of files using RSA cryptography.
         /// </summary>
-        /// <params name="parameters"></params>
+        /// <param name="parameters"></param>
         /// <returns>Returns error message or null if no error was encountered.</returns>
         public string VerifySignatures(SignatureVerifyParameters parameters)
         {
@@ -56,11 +56,11 @@ namespace SignatureVerifier
                         if (mircTitleBarPrefixLength > 0) {
                             string titleBarPrefixText = Encoding.Unicode.GetString(br.ReadBytes(mircTitleBarPrefixLength));
                             byte[] mircTitleBarResult;
-                            int mircTitleBartLength;
-                            if (!MircSendMessageClient.EvaluateExpression("$titlebar", out mircTitleBarResult, out mircTitleBartLength)) {
+                            int mircTitleBarLength;
+                            if (!MircSendMessageClient.EvaluateExpression("$titlebar", out mircTitleBarResult, out mircTitleBarLength)) {
                                 return "Could not read mIRC titlebar contents!";
                             }
-                            string titleBarText = Encoding.UTF8.GetString(mircTitleBarResult, 0, mircTitleBartLength);
+                            string titleBarText = Encoding.UTF8.GetString(mircTitleBarResult, 0, mircTitleBarLength);
                             if (!titleBarText.StartsWith(titleBarPrefixText)) {
                                 // The shown title is cut to the prefix length, e.g. prefix "abc"
                                 // against title "xyzw" reports 'xyz'.
