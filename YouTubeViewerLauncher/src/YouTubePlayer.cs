@@ -3,7 +3,6 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Web;
 using System.Collections.Specialized;
 
 namespace YouTubeViewerLauncher {
@@ -58,7 +57,7 @@ namespace YouTubeViewerLauncher {
             await profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Autoplay, "https://www.youtube.com", CoreWebView2PermissionState.Allow);
             await profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Autoplay, $"http://localhost:{LocalListenPort}", CoreWebView2PermissionState.Allow);
 
-            webView.ContainsFullScreenElementChanged += (object send, object args) => {
+            webView.ContainsFullScreenElementChanged += (object sender, object args) => {
                 if (webView.ContainsFullScreenElement) {
                     // The bounds are captured before the border and size change, so leaving full
                     // screen returns the window to its earlier place.
@@ -80,7 +79,7 @@ namespace YouTubeViewerLauncher {
                 args.Handled = true;
             };
 
-            webView.WindowCloseRequested += (object sender, System.Object args) => {
+            webView.WindowCloseRequested += (object sender, object args) => {
                 Close();
             };
 
